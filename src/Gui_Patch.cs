@@ -68,11 +68,11 @@ namespace SmartContainers
                         {
                             GuiFactory.CreateMrgDialog(
                                 out groupsDialogObj,
-                                objName: "mrgToGroupDialog",
-                                extendBtnLabel: "Extend",
-                                extendAndMergeBtnLabel: "Extend&Merge",
-                                mergeAllBtnLabel: "Merge All",
-                                actionExtend: () =>
+                                dlgUid: "mrgToGroupDialog",
+                                label1: "Extend",
+                                label2: "Extend&Merge",
+                                label3: "Merge All",
+                                onFirst: () =>
                                 {
                                     // Both lists are filled by the button click before the dialog
                                     // is shown; the checks cover a dialog action fired before any
@@ -80,29 +80,29 @@ namespace SmartContainers
                                     if (containersUniqueItems != null && intersectedGroups != null)
                                         ItemGroupUtils.ExtendGroup(
                                             targetGroupId: Gui_Patch.SelectedTargetGroupId(),
-                                            sourceGroupIds: intersectedGroups.Select(c => c.Item1).ToList(),
-                                            addItemNames: containersUniqueItems);
+                                            groupIds: intersectedGroups.Select(c => c.Item1).ToList(),
+                                            newItems: containersUniqueItems);
                                     // The dialog is hidden whether or not the action ran, so a
                                     // stale dialog never stays open.
                                     groupsDialogObj.gameObject.SetActive(false);
                                 },
-                                actionExtendAndMerge: () => {
+                                onSecond: () => {
                                     // Unlike the other two actions, only the item list is checked
                                     // here, so intersectedGroups must already be set when this
                                     // runs.
                                     if (containersUniqueItems != null)
                                         ItemGroupUtils.ExtendAndMerge(
                                             targetGroupId: Gui_Patch.SelectedTargetGroupId(),
-                                            sourceGroupIds: intersectedGroups.Select(c => c.Item1).ToList(),
-                                            addItemNames: containersUniqueItems);
+                                            groupIds: intersectedGroups.Select(c => c.Item1).ToList(),
+                                            newItems: containersUniqueItems);
                                     groupsDialogObj.gameObject.SetActive(false);
                                 },
-                                actionMergeAll: () => {
+                                onThird: () => {
                                     if (containersUniqueItems != null && intersectedGroups != null)
                                         ItemGroupUtils.MergeAllToSingleGroup(
                                             targetGroupId: Gui_Patch.SelectedTargetGroupId(),
-                                            sourceGroupIds: intersectedGroups.Select(c => c.Item1).ToList(),
-                                            addItemNames: containersUniqueItems);
+                                            groupIds: intersectedGroups.Select(c => c.Item1).ToList(),
+                                            newItems: containersUniqueItems);
                                     groupsDialogObj.gameObject.SetActive(false);
                                 }
                             );
@@ -135,7 +135,7 @@ namespace SmartContainers
         /// </summary>
         private static void AddCreateGroupBtn(InventoryGui __instance)
         {
-            createGroupButton = GuiFactory.AddContainerGuiButton(name: "createGroupBtn", label: "☼", size: new Vector2(45, 30),
+            createGroupButton = GuiFactory.AddContainerGuiButton(btnObjName: "createGroupBtn", text: "☼", size: new Vector2(45, 30),
                 pos: Mod.createGroupBtnPos.Value);
             GuiFactory.InitJoyKey(createGroupButton, "JoyRStick", "(R)");
             // The lambda captures this InventoryGui instance, so the button stays bound to it
@@ -287,7 +287,7 @@ namespace SmartContainers
         /// </summary>
         private static void AddStoreAllBtn(InventoryGui __instance)
         {
-            storeAllButton = GuiFactory.AddContainerGuiButton(name: "storeAllButton", label: "⇓⇓⇓", size: new Vector2(45, 36),
+            storeAllButton = GuiFactory.AddContainerGuiButton(btnObjName: "storeAllButton", text: "⇓⇓⇓", size: new Vector2(45, 36),
             pos: Mod.unloadAllBtnPos.Value);
             GuiFactory.InitJoyKey(storeAllButton, "JoyMenu", "(☰)");
             storeAllButton.GetComponent<Button>().onClick.AddListener(delegate ()
