@@ -73,7 +73,6 @@ public class Inventory
         {
             var slot = item.Clone();
             slot.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
-            slot.m_equiped = false;
             m_inventory.Add(slot);
             left -= slot.m_stack;
         }
