@@ -172,7 +172,7 @@ namespace Example
         /// <summary>
         /// A chest built in the world; one named Treasure... has no creator.
         /// </summary>
-        Container BuildChest(string name, float x, float z, IEnumerable<string> items)
+        void BuildChest(string name, float x, float z, IEnumerable<string> items)
         {
             var chest = new GameObject(name);
             chest.transform.position = new Vector3(x, 0, z);
@@ -180,7 +180,7 @@ namespace Example
             if (!name.StartsWith("Treasure")) view.GetZDO().Set("creator".GetStableHashCode(), playerId);
             var container = chest.AddComponent<Container>();
             foreach (var item in items) Add(container.GetInventory(), item);
-            return chests[name] = container;
+            chests[name] = container;
         }
 
         /// <summary>
