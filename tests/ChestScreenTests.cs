@@ -96,8 +96,7 @@ namespace Tests
             Assert.Equal("trophy_boar*1 trophy_deer*2", world.Contents("T"));
             // Skip-listed, not eligible, taken by no chest, equipped, and single items stay.
             Assert.Equal("resin*1", world.Contents("R"));
-            Assert.Equal("resin*4 mead_minor*2 flint*1 arrow_wood*20! trophy_eikthyr*1", string.Join(" ", Player.m_localPlayer.GetInventory().m_inventory
-                .Select(i => $"{i.m_shared.m_name.Substring(6)}*{i.m_stack}{(i.m_equiped ? "!" : "")}")));
+            Assert.Contains("player: resin*4 mead_minor*2 flint*1 arrow_wood*20! trophy_eikthyr*1\n", world.Run("show"));
         }
 
         [Fact]
