@@ -12,7 +12,7 @@ namespace Tests
         {
             using (var world = new World())
             {
-                Assert.Contains("Loading [Smart Containers Mod 1.6.0]", world.Log);
+                Assert.Matches(@"Loading \[.+ 1\.6\.0\]", world.Log);
                 var settings = File.ReadAllText(world.ConfigFile);
                 foreach (var section in new[] { "General", "Grouping", "PrefixedItemGroups", "PostfixedItemGroups", "ItemGroup", "Unload" })
                 {

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using BepInEx.Logging;
 using UnityEngine;
 
 namespace BepInEx.Configuration
@@ -39,12 +40,12 @@ namespace BepInEx.Configuration
 
         /// <summary>
         /// Returns the entry when it is bound already. A new entry takes the orphaned text of its key
-        /// when there is one, raises SettingChanged and is saved.
+        /// when there is one (the default when that text can't be read), raises SettingChanged and is saved.
         /// </summary>
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (entries.TryGetValue(configDefinition, out var bound)) return (ConfigEntry<T>)bound;
-            var value = OrphanedEntries.Remove(configDefinition, out var text) ? (T)TextForm.Parse(text, typeof(T)) : defaultValue;
+            var value = OrphanedEntries.Remove(configDefinition, out var text) && TextForm.TryParse(text, typeof(T), configDefinition, out var read) ? (T)read : defaultValue;
             var entry = new ConfigEntry<T>(this, configDefinition, value, configDescription);
             entries.Add(configDefinition, entry);
             OnSettingChanged(entry);
@@ -181,7 +182,13 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => TextForm.Write(BoxedValue);
 
-        public void SetSerializedValue(string value) => BoxedValue = TextForm.Parse(value, SettingType);
+        /// <summary>
+        /// Text that can't be read is ignored with a warning.
+        /// </summary>
+        public void SetSerializedValue(string value)
+        {
+            if (TextForm.TryParse(value, SettingType, Definition, out var read)) BoxedValue = read;
+        }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -263,6 +270,8 @@ namespace BepInEx.Configuration
     /// </summary>
     static class TextForm
     {
+        static readonly ManualLogSource log = new ManualLogSource("BepInEx");
+
         public static string Write(object value) => value switch
         {
             bool b => b ? "true" : "false",
@@ -284,6 +293,24 @@ namespace BepInEx.Configuration
                 return new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
             }
             throw new NotSupportedException("No text form for " + type);
+        }
+
+        /// <summary>
+        /// As Parse; text that can't be read is logged as a warning and answers false.
+        /// </summary>
+        public static bool TryParse(string text, Type type, ConfigDefinition definition, out object value)
+        {
+            try
+            {
+                value = Parse(text, type);
+                return true;
+            }
+            catch (Exception e) when (!(e is NotSupportedException))
+            {
+                log.LogWarning($"Setting {definition}: value '{text}' can't be read and is ignored ({e.Message})");
+                value = null;
+                return false;
+            }
         }
     }
 }
