@@ -34,10 +34,12 @@ namespace SmartContainers
             // HandleConfigUpdate from rebuilding ItemGroups while this method is adding the group
             // itself.
             Mod.ignoreUpdate = true;
-            // The key is made unique with the current Unix time in seconds, so two groups created
-            // within the same second get the same key and Bind returns the existing entry instead
-            // of a new one.
-            var configDefinition = new ConfigDefinition("ItemGroup", "userGroup" + DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            // The key is made unique with the current Unix time in seconds, moved on to the next
+            // free second when a group created within the same second already holds it, so Bind
+            // always makes a new entry.
+            var stamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            while (Mod.config.Keys.Contains(new ConfigDefinition("ItemGroup", "userGroup" + stamp))) stamp++;
+            var configDefinition = new ConfigDefinition("ItemGroup", "userGroup" + stamp);
 
             Mod.config.Bind(configDefinition, string.Join(",", names), Mod.groupDescr("user-added items-group based on item-names list"));
             var success = Mod.config.TryGetEntry(configDefinition, out ConfigEntry<string> configEntry);
@@ -46,8 +48,6 @@ namespace SmartContainers
             if (success && configEntry.Value.Length > 0)
             {
                 var newItemIds = ParseGroupConfigEntry(configEntry);
-                // Dictionary.Add throws if the key already exists, which can happen when this is
-                // called twice within one second.
                 ItemGroups.Groups.Add(configDefinition.Key, newItemIds);
 
                 Mod.log?.LogInfo($"parsed items group '{configDefinition.Key}': [{string.Join(",", newItemIds)}] ({newItemIds.Count})");
@@ -156,8 +156,10 @@ namespace SmartContainers
                 targetSet.Add(name);
             }
 
-            Mod.ignoreUpdate = true;
-            configEntry.Value = string.Join(",", targetSet);
+            // An unchanged value raises no SettingChanged, so the flag is set only for a change.
+            var value = string.Join(",", targetSet);
+            Mod.ignoreUpdate = value != configEntry.Value;
+            configEntry.Value = value;
             NotifyPlayer(names.Count, uiMessage);
 
             return configEntry;

@@ -26,6 +26,10 @@ namespace Tests
             printed = world.Run("chest W 3 3 flint*3", "open W", "click ☼");
             Assert.DoesNotContain("[HUD", printed);
             Assert.Single(ItemGroups.Groups.Keys, k => k.StartsWith("userGroup"));
+
+            // A second group made within the same second gets a key of its own.
+            world.Run("chest L 4 4 leather_scraps bone_fragments", "open L", "click ☼");
+            Assert.Equal("leatherscraps,bonefragments", world.Setting("ItemGroup", ItemGroups.Groups.Keys.Single(k => k.StartsWith("userGroup") && k != group)));
         }
 
         [Fact]
