@@ -38,7 +38,8 @@ namespace SmartContainers {
             }
 
             if (Mod.unloadAllGroupsList.Value.Length > 0) {
-                unloadAllGroupsList = ItemGroupUtils.ParseGroupConfigEntry(Mod.unloadAllGroupsList);
+                // Group ids keep their case, as the keys of ItemGroups.Groups do.
+                unloadAllGroupsList = new HashSet<string>(Mod.unloadAllGroupsList.Value.Replace(" ", "").Split(','));
             }
         }
 

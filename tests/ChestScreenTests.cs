@@ -90,13 +90,13 @@ namespace Tests
         [Fact]
         public void UnloadAllMovesEligibleItemsIntoNearbyChests()
         {
-            using var world = new World("[Unload]\nenabled = true\nitemsList = arrowwood\nitemsSkipList = resin\n");
-            var printed = world.Run("chest A 1 1", "chest B 3 3 copper_ore arrow_wood:Ammo:100", "chest T 3 4 trophy_boar:Trophie", "chest R 3 5 resin", "open A",
-                "give copper_ore*10 tin_ore*3 trophy_deer:Trophie*2 resin*4 mead_minor:Consumable:10*2 flint arrow_wood:Ammo:100*20! trophy_eikthyr:Trophie:1",
+            using var world = new World("[Unload]\nenabled = true\nitemsList = arrowwood\nitemsSkipList = resin\ngroupsList = ore,cookedMeat\n");
+            var printed = world.Run("chest A 1 1", "chest B 3 3 copper_ore arrow_wood:Ammo:100 fish_cooked:Consumable:10", "chest T 3 4 trophy_boar:Trophie", "chest R 3 5 resin", "open A",
+                "give copper_ore*10 tin_ore*3 trophy_deer:Trophie*2 resin*4 mead_minor:Consumable:10*2 flint arrow_wood:Ammo:100*20! trophy_eikthyr:Trophie:1 fish_cooked:Consumable:10*2",
                 "click ⇓⇓⇓");
 
             Assert.Single(printed.Split('\n'), l => l.StartsWith("[Effect] sfx_lootspawn"));
-            Assert.Equal("copper_ore*11 arrow_wood*1 tin_ore*3", world.Contents("B"));
+            Assert.Equal("copper_ore*11 arrow_wood*1 fish_cooked*3 tin_ore*3", world.Contents("B"));
             Assert.Equal("trophy_boar*1 trophy_deer*2", world.Contents("T"));
             // Skip-listed, not eligible, taken by no chest, equipped, and single items stay.
             Assert.Equal("resin*1", world.Contents("R"));
