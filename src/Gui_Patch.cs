@@ -1,12 +1,9 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.UI;
 using HarmonyLib;
-using static UnityEngine.UI.Button;
 
 namespace SmartContainers
 {

@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
