@@ -52,18 +52,18 @@ namespace SmartContainers
             bkg.name = "TextArea";
             bkg.gameObject.SetActive(true);
             bkg.GetComponent<Image>().color = new Color(0, 0, 0, 0.4f);
-            var recipeElement = (RectTransform) bkg;
+            var textAreaRect = (RectTransform) bkg;
             // Position, scale and size come from the untouched template's bkg, so the text area
             // lines up with the frame.
-            recipeElement.position = split.Find("win_bkg/bkg").transform.position;
-            recipeElement.localScale = split.Find("win_bkg/bkg").transform.localScale;
-            recipeElement.sizeDelta = ((RectTransform) split.Find("win_bkg/bkg").transform).sizeDelta;
-            recipeElement.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 190f);
-            recipeElement.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 515f);
-            recipeElement.pivot = new Vector2(.51f, .33f);
-            var name = (Text) bkg.Find("ScrollArea/Content/Name").GetComponent<Text>();
+            textAreaRect.position = split.Find("win_bkg/bkg").transform.position;
+            textAreaRect.localScale = split.Find("win_bkg/bkg").transform.localScale;
+            textAreaRect.sizeDelta = ((RectTransform) split.Find("win_bkg/bkg").transform).sizeDelta;
+            textAreaRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 190f);
+            textAreaRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 515f);
+            textAreaRect.pivot = new Vector2(.51f, .33f);
+            var name = bkg.Find("ScrollArea/Content/Name").GetComponent<Text>();
             name.GetComponent<RectTransform>().SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 515f);
-            var description = (Text) bkg.Find("ScrollArea/Content/Description").GetComponent<Text>();
+            var description = bkg.Find("ScrollArea/Content/Description").GetComponent<Text>();
             description.GetComponent<RectTransform>().SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 515f);
             name.fontSize = 18;
             name.color = new Color(0.79f, 0.75f, 0.28f);
@@ -71,7 +71,7 @@ namespace SmartContainers
             description.color = new Color(0.8f, 0.8f, 0.8f);
             // The parent is found by the name "TextArea" set just above, so that name must stay in
             // step.
-            var b = CreateButton("Selector", "--select--", winWrap.Find("TextArea"), new Vector2(380f, 24f), new Vector2(-0.23f, 11.4f));
+            var selectorBtn = CreateButton("Selector", "--select--", winWrap.Find("TextArea"), new Vector2(380f, 24f), new Vector2(-0.23f, 11.4f));
             var dlg = UnityEngine.GameObject.Instantiate(Find("RecipeList"), winWrap);
             dlg.name = "SelectorDlg";
             ((RectTransform) dlg.transform).pivot = new Vector2(-.55f, 1.7f);
@@ -83,7 +83,7 @@ namespace SmartContainers
                 UnityEngine.GameObject.Destroy(list.GetChild(i).gameObject);
             }
             ((RectTransform) dlg.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 150f);
-            b.GetComponent<Button>().onClick.AddListener(() =>
+            selectorBtn.GetComponent<Button>().onClick.AddListener(() =>
             {
                 // Looked up by name at click time, so the dialog object must keep the name
                 // "SelectorDlg".
@@ -115,18 +115,17 @@ namespace SmartContainers
         /// </summary>
         public static Transform CreateButton(string btnObjName, string text, Transform parent, Vector2 size, Vector2 pos)
         {
-            var btn = (RectTransform) parent.Find(btnObjName);
-            var transform1 = UnityEngine.GameObject.Instantiate(InventoryGui.instance.m_takeAllButton.transform, parent);
-            transform1.name = btnObjName;
-            var button = (RectTransform) transform1.transform;
+            var clone = UnityEngine.GameObject.Instantiate(InventoryGui.instance.m_takeAllButton.transform, parent);
+            clone.name = btnObjName;
+            var button = (RectTransform) clone.transform;
             button.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size.x);
             button.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size.y);
-            var transform = (RectTransform) button.transform.Find("Text");
-            transform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size.x);
-            transform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size.y);
-            var text1 = transform.GetComponent<Text>();
-            text1.text = text;
-            text1.resizeTextForBestFit = true;
+            var labelTransform = (RectTransform) button.transform.Find("Text");
+            labelTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size.x);
+            labelTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size.y);
+            var label = labelTransform.GetComponent<Text>();
+            label.text = text;
+            label.resizeTextForBestFit = true;
             button.pivot = pos;
             return button;
         }
@@ -152,18 +151,18 @@ namespace SmartContainers
         }
 
         /// <summary>
-        /// Clears the rows recorded in m_resObjects, so callers must pass the same collection on
+        /// Clears the rows recorded in rowObjects, so callers must pass the same collection on
         /// every refill. Rows are 20 units apart. For example, 3 names place rows at y 0, -20 and
         /// -40 and give the parent a height of at least 60.
         /// </summary>
-        public static void FillResList(RectTransform parent, ICollection<string> names, ICollection<UnityEngine.Object> m_resObjects, Action<string> cb)
+        public static void FillResList(RectTransform parent, ICollection<string> names, ICollection<UnityEngine.Object> rowObjects, Action<string> cb)
         {
-            foreach (var m_resObject in m_resObjects)
+            foreach (var rowObject in rowObjects)
             {
-                UnityEngine.GameObject.Destroy(m_resObject);
+                UnityEngine.GameObject.Destroy(rowObject);
             }
-            m_resObjects.Clear();
-            var num1 = 0.0f;
+            rowObjects.Clear();
+            var rowCount = 0.0f;
             var original = Find("RecipeList/Recipes/RecipeElement");
             foreach (var groupName in names)
             {
@@ -178,14 +177,14 @@ namespace SmartContainers
                     delegate { cb.Invoke(groupName); }
                     
                 );
-                (gameObject.transform as RectTransform).anchoredPosition = new Vector2(0.0f, num1 * -20f);
+                (gameObject.transform as RectTransform).anchoredPosition = new Vector2(0.0f, rowCount * -20f);
                 gameObject.GetComponentInChildren<Text>().text = groupName;
-                m_resObjects.Add(gameObject);
-                ++num1;
+                rowObjects.Add(gameObject);
+                ++rowCount;
             }
 
             // The height only grows, and an empty names list leaves it unchanged.
-            parent.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(parent.rect.height, num1 * 20f));
+            parent.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(parent.rect.height, rowCount * 20f));
         }
 
         private static GameObject Find(string name)
