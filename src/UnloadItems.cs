@@ -53,21 +53,21 @@ namespace SmartContainers {
             var candidateItems =
                 playerInv.m_inventory
                 .Filter(i => !i.m_equiped)
-                .Map(i => (i, i.m_shared.m_name.SCName()))
+                .Map(i => (i, shortName: i.m_shared.m_name.SCName()))
                 .Filter(tuple => !Mod.onlyStackableItems.Value || tuple.i.m_shared.m_maxStackSize > 1)
-                .Filter(tuple => !unloadAllItemsSkipList.Contains(tuple.Item2))
+                .Filter(tuple => !unloadAllItemsSkipList.Contains(tuple.shortName))
                 .Filter(tuple =>
                 {
                     if (Mod.unloadAllMaterialsFiltering.Value && tuple.i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material) return true;
                     if (Mod.unloadAllTrophiesFiltering.Value && tuple.i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophie) return true;
                     if (Mod.unloadAllConsumableFiltering.Value && tuple.i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) return true;
 
-                    if (unloadAllItemsList.Any() && unloadAllItemsList.Contains(tuple.Item2)) return true;
-                    if (unloadAllPrefixItemGroups.Any() && TestList(c => tuple.Item2.StartsWith(c), unloadAllPrefixItemGroups)) return true;
-                    if (unloadAllPostfixItemGroups.Any() && TestList(c => tuple.Item2.EndsWith(c), unloadAllPostfixItemGroups)) return true;
+                    if (unloadAllItemsList.Any() && unloadAllItemsList.Contains(tuple.shortName)) return true;
+                    if (unloadAllPrefixItemGroups.Any() && TestList(c => tuple.shortName.StartsWith(c), unloadAllPrefixItemGroups)) return true;
+                    if (unloadAllPostfixItemGroups.Any() && TestList(c => tuple.shortName.EndsWith(c), unloadAllPostfixItemGroups)) return true;
                     return unloadAllGroupsList.Any() &&
                         unloadAllGroupsList.Any(groupId =>
-                        TestList(c => tuple.Item2.Equals(c), ItemGroups.Groups[groupId])
+                        TestList(c => tuple.shortName.Equals(c), ItemGroups.Groups[groupId])
                         );
                 })
                 .Map(tuple => tuple.i)
