@@ -45,14 +45,14 @@ namespace SmartContainers
 
             // Sorted by key so parsing and logging run in a fixed order. Groups.Add throws on a
             // repeated key, so this assumes Clear ran before a second parse.
-            foreach (var kv in Mod.config.Keys.Where(itemKey => itemKey.Section.Equals("ItemGroup")).OrderBy(c => c.Key))
+            foreach (var groupDefinition in Mod.config.Keys.Where(itemKey => itemKey.Section.Equals("ItemGroup")).OrderBy(c => c.Key))
             {
                 ConfigEntry<string> customGroupValue;
-                if (Mod.config.TryGetEntry<string>(kv.Section, kv.Key, out customGroupValue) && customGroupValue.Value.Length > 0)
+                if (Mod.config.TryGetEntry<string>(groupDefinition.Section, groupDefinition.Key, out customGroupValue) && customGroupValue.Value.Length > 0)
                 {
                     ISet<string> itemNamesList = ItemGroupUtils.ParseGroupConfigEntry(customGroupValue);
-                    Groups.Add(kv.Key, itemNamesList);
-                    Mod.log.LogInfo(string.Format("parsed items group '{0}': [{1}] ({2})", kv.Key, string.Join(",", itemNamesList), itemNamesList.Count));
+                    Groups.Add(groupDefinition.Key, itemNamesList);
+                    Mod.log.LogInfo(string.Format("parsed items group '{0}': [{1}] ({2})", groupDefinition.Key, string.Join(",", itemNamesList), itemNamesList.Count));
                 }
             }
 
