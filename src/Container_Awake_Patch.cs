@@ -10,9 +10,7 @@ namespace SmartContainers {
             {
                 return;
             }
-            // Only player-built chests are tracked, meaning a valid network view with a nonzero
-            // creator; treasure chests are skipped.
-            if (!__instance.name.StartsWith("Treasure") && __instance.GetInventory() != null && __instance.m_nview.IsValid() && __instance.m_nview.GetZDO().GetLong("creator".GetStableHashCode(), 0L) != 0L)
+            if (ContainersTracker.IsPlayerBuilt(__instance))
                 ContainersTracker.containerList.Add(__instance);
         }
     }

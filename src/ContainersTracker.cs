@@ -11,12 +11,20 @@ namespace SmartContainers {
         public static readonly List<Container> containerList = new List<Container>();
 
         /// <summary>
-        /// Tracks the chests already in the world, by the same rule as Container_Awake_Patch.
+        /// Tracks the chests already in the world; Container_Awake_Patch adds later ones.
         /// </summary>
         public static void Init()
         {
-            containerList.AddRange(Object.FindObjectsOfType<Container>()
-                .Filter(c => !c.name.StartsWith("Treasure") && c.GetInventory() != null && c.m_nview.IsValid() && c.m_nview.GetZDO().GetLong("creator".GetStableHashCode(), 0L) != 0L));
+            containerList.AddRange(Object.FindObjectsOfType<Container>().Filter(IsPlayerBuilt));
+        }
+
+        /// <summary>
+        /// Only player-built chests are tracked, meaning a valid network view with a nonzero
+        /// creator; treasure chests are skipped.
+        /// </summary>
+        public static bool IsPlayerBuilt(Container c)
+        {
+            return !c.name.StartsWith("Treasure") && c.GetInventory() != null && c.m_nview.IsValid() && c.m_nview.GetZDO().GetLong("creator".GetStableHashCode(), 0L) != 0L;
         }
 
         /// <summary>
